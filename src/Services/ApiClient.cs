@@ -16,12 +16,12 @@ public class ApiClient
     // Los paneles mandan muchos números como texto ("num": "3", "stream_id": "101").
     private static readonly JsonSerializerOptions Json = new() { NumberHandling = JsonNumberHandling.AllowReadingFromString };
 
-    private static string ApiUrl(string server, string user, string password, string? query = null)
+    private static string ApiUrl(string server, string user, string password, string? action = null)
         => $"{server.TrimEnd('/')}/player_api.php?username={Uri.EscapeDataString(user)}&password={Uri.EscapeDataString(password)}"
-           + (query is null ? "" : "&action=" + query);
+           + (action is null ? "" : "&action=" + action);
 
-    private static async Task<T?> GetAsync<T>(Session s, string query)
-        => await Http.GetFromJsonAsync<T>(ApiUrl(s.Server, s.User, s.Password, query), Json);
+    private static async Task<T?> GetAsync<T>(Session s, string? action)
+        => await Http.GetFromJsonAsync<T>(ApiUrl(s.Server, s.User, s.Password, action), Json);
 
     private static async Task<List<T>> GetListAsync<T>(Session s, string action)
         => await GetAsync<List<T>>(s, action) ?? new();
@@ -37,7 +37,7 @@ public class ApiClient
     }
 
     public async Task<UserInfo?> GetUserInfoAsync(Session s)
-        => (await Http.GetFromJsonAsync<JsonObject>(ApiUrl(s.Server, s.User, s.Password), Json))?["user_info"].Deserialize<UserInfo>(Json);
+        => (await GetAsync<JsonObject>(s, null))?["user_info"].Deserialize<UserInfo>(Json);
 
     public Task<List<LiveCategory>> GetLiveCategoriesAsync(Session s) => GetListAsync<LiveCategory>(s, "get_live_categories");
     public Task<List<LiveStream>> GetLiveStreamsAsync(Session s) => GetListAsync<LiveStream>(s, "get_live_streams");
