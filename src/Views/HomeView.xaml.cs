@@ -89,14 +89,15 @@ public partial class HomeView : UserControl
         Player.Visibility = Visibility.Collapsed;
 
         // LibVLC raises its events on its own threads; every handler is marshalled to the UI
-        // dispatcher because they all touch WPF controls.
-        _player.Playing += (_, _) => Dispatcher.Invoke(OnPlaying);
-        _player.Buffering += (_, _) => Dispatcher.Invoke(OnBuffering);
-        _player.EncounteredError += (_, _) => Dispatcher.Invoke(OnError);
+        // dispatcher because they all touch WPF controls. InvokeAsync does not wait for the UI
+        // thread, which may itself be waiting inside a player call (Play, Stop, Dispose).
+        _player.Playing += (_, _) => Dispatcher.InvokeAsync(OnPlaying);
+        _player.Buffering += (_, _) => Dispatcher.InvokeAsync(OnBuffering);
+        _player.EncounteredError += (_, _) => Dispatcher.InvokeAsync(OnError);
         // End of stream is treated like an error: the hero switches to the retry panel, and
         // retrying restarts the item from the beginning.
-        _player.EndReached += (_, _) => Dispatcher.Invoke(OnError);
-        _player.Paused += (_, _) => Dispatcher.Invoke(() => PlayPauseButton.Content = "▶");
+        _player.EndReached += (_, _) => Dispatcher.InvokeAsync(OnError);
+        _player.Paused += (_, _) => Dispatcher.InvokeAsync(() => PlayPauseButton.Content = "▶");
 
         _seekTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         _seekTimer.Tick += (_, _) => UpdateSeekUi();
@@ -222,6 +223,10 @@ public partial class HomeView : UserControl
             ShowMoviePopup(movie);
         else if (ChannelList.SelectedItem is SeriesItem series)
             ShowSeriesPopup(series);
+        // A poster opens its popup instead of staying selected: clearing the selection lets a
+        // later click on the same poster raise this event again.
+        if (ChannelList.SelectedItem is VodStream or SeriesItem)
+            ChannelList.SelectedItem = null;
     }
 
     // =========================================================================
@@ -650,7 +655,11 @@ public partial class HomeView : UserControl
     {
         BufferingPanel.Visibility = Visibility.Collapsed;
         ErrorPanel.Visibility = Visibility.Collapsed;
-        Player.Visibility = Visibility.Visible;
+        // The video host is drawn over any overlay, so it stays hidden while a popup is open;
+        // closing the popup shows it again.
+        if (new[] { MoviePopupOverlay, SeriesPopupOverlay, AccountPopupOverlay, SettingsPopupOverlay }
+                .All(o => o.Visibility != Visibility.Visible))
+            Player.Visibility = Visibility.Visible;
         if (!_theaterMode)
             FullscreenButton.Visibility = Visibility.Visible;
         PlayPauseButton.Content = "⏸";
@@ -863,9 +872,10 @@ public partial class HomeView : UserControl
         SetChannelListMode(ViewMode.Movies);
         SetPlaceholder();
 
-        // This awaits while the user may switch sections. Categories are then filled for Movies
-        // even if _mode has changed in the meantime.
+        // This awaits while the user may switch sections. Categories are only filled if the user
+        // is still in Movies.
         if (!_moviesLoaded) await LoadMoviesAsync();
+        if (_mode != ViewMode.Movies) return;
 
         var visible = VisibleCategories(_movieCategoriesRaw, _settings.HiddenMovies);
         CategoryList.ItemsSource = visible;
@@ -885,6 +895,7 @@ public partial class HomeView : UserControl
         SetPlaceholder();
 
         if (!_seriesLoaded) await LoadSeriesAsync();
+        if (_mode != ViewMode.Series) return;
 
         var visible = VisibleCategories(_seriesCategoriesRaw, _settings.HiddenSeries);
         CategoryList.ItemsSource = visible;
